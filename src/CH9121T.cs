@@ -505,8 +505,8 @@ namespace ralviVan
                 case NET_MODULE_ACK_GET:
                     var cfg = getNetReadConfig(inData, inDataLen, ack);
                     CH9121T_NetReadConfig = cfg.HWCfg;
-                    CH9121T_Port_1_ReadConfig = cfg.PortCfg[1];
-                    CH9121T_Port_2_ReadConfig = cfg.PortCfg[0];
+                    CH9121T_Port_1_ReadConfig = cfg.PortCfg[0];
+                    CH9121T_Port_2_ReadConfig = cfg.PortCfg[1];
                     CH9121T_1_Config = cfg;
                     break;
                 // These replies have no parsed body. Only the code is returned, and the stored

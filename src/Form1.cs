@@ -64,8 +64,8 @@ namespace ralviVan
 
             var grpModule = AddGroup("模块", 10, 320, 320, 340);
             lvDevices.Columns.Add("MAC", 110);
-            lvDevices.Columns.Add("IP", 80);
-            lvDevices.Columns.Add("名称", 70);
+            lvDevices.Columns.Add("IP", 85);
+            lvDevices.Columns.Add("名称", 65);
             lvDevices.Columns.Add("固件", 35);
             grpModule.Controls.AddRange(new Control[] { lvDevices, new Label { Text = "波特率", Bounds = new Rectangle(10, 290, 50, 18) }, txtBaud });
             AddButton(grpModule, "搜索", 10, 248, 70, (s, e) => Send(ch9121.getIns(CH9121T.NET_MODULE_CMD_SEARCH)));

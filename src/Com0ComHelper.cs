@@ -42,8 +42,10 @@ namespace ralviVan
                 // Any WMI failure, even partway through the loop, lands in the empty catch.
                 // Entries updated before the failure keep their WMI data; the rest keep only
                 // PortName and DeviceID.
-                var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_SerialPort");
-                foreach (ManagementObject mo in searcher.Get())
+                using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_SerialPort"))
+                using (var results = searcher.Get())
+                foreach (ManagementObject mo in results)
+                using (mo)
                 {
                     // Null WMI properties become empty strings, so the concatenation and matching
                     // below never see null from this source.

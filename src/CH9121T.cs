@@ -334,7 +334,7 @@ namespace ralviVan
         public _DEVICEPORT_CONFIG CH9121T_Port_1_WriteConfig = new _DEVICEPORT_CONFIG();
         public _DEVICEPORT_CONFIG CH9121T_Port_2_WriteConfig = new _DEVICEPORT_CONFIG();
         /// <summary>最近一次解析的完整设备配置</summary>
-        public _NET_DEVICE_CONFIG CH9121T_1_Config = new _NET_DEVICE_CONFIG();
+        public _NET_DEVICE_CONFIG CH9121T_NetDeviceConfig = new _NET_DEVICE_CONFIG();
 
         // ========== 静态成员 ==========
 
@@ -507,7 +507,7 @@ namespace ralviVan
                     CH9121T_NetReadConfig = cfg.HWCfg;
                     CH9121T_Port_1_ReadConfig = cfg.PortCfg[0];
                     CH9121T_Port_2_ReadConfig = cfg.PortCfg[1];
-                    CH9121T_1_Config = cfg;
+                    CH9121T_NetDeviceConfig = cfg;
                     break;
                 // These replies have no parsed body. Only the code is returned, and the stored
                 // fields keep their previous values.

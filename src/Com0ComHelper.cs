@@ -158,7 +158,7 @@ namespace ralviVan
             var pairs = new List<(string, string, Form1.SerialPortInfo, Form1.SerialPortInfo)>();
 
             // 识别是否为 com0com 等虚拟口
-            var com0comMachines = totalSerialPortsInfo.Where(info =>
+            var com0comPorts = totalSerialPortsInfo.Where(info =>
             {
                 string desc = info.Caption + " " + info.Name + " " + info.Description + " " + info.PnpDeviceID;
                 // This marker set differs from ClassifyPorts: it also accepts "vserial" and
@@ -171,7 +171,7 @@ namespace ralviVan
                        desc.IndexOf("hhd", StringComparison.OrdinalIgnoreCase) >= 0;
             }).ToList();
 
-            if (com0comMachines.Count == 0)
+            if (com0comPorts.Count == 0)
                 return pairs;
 
             // 按 index 尝试分组（com0com 一般是 CNCA/CNCB 或 COM0COM0/1 形式）
@@ -180,7 +180,7 @@ namespace ralviVan
             // give key "0", so they fall into one group.
             Regex indexRegex = new Regex(@"(cnca|cncb|com0com)[^\d]*(\d+)", RegexOptions.IgnoreCase);
 
-            foreach (var info in com0comMachines)
+            foreach (var info in com0comPorts)
             {
                 string idx = null;
                 string text = info.Caption + " " + info.Name + " " + info.PnpDeviceID;

@@ -274,7 +274,7 @@ namespace ralviVan
         /// </summary>
         private CH9121T._CH9121T_ins BuildWriteIns(byte[] mac)
         {
-            var last = ch9121.CH9121T_1_Config;
+            var last = ch9121.CH9121T_NetDeviceConfig;
             if (!last.HWCfg.bDevMAC.SequenceEqual(mac))
                 throw new ArgumentException("请先读取该模块的配置");
             var buf = new byte[CH9121T.MODULE_CFG_LEN_NEW];

@@ -113,11 +113,11 @@ namespace ralviVan.Tests
             Assert.Equal(4, baud.data[29]);
             Assert.Equal(new byte[] { 0x00, 0xC2, 0x01, 0x00 }, baud.data.Skip(30).Take(4));
 
-            var stored = ch.CH9121T_1_Config;
+            var stored = ch.CH9121T_NetDeviceConfig;
             var port1 = ch.CH9121T_Port_1_ReadConfig;
             Assert.Equal(CH9121T.NET_MODULE_ACK_RESET, ch.parseIns(Reply(0x83), 285));
             Assert.Equal(CH9121T.NET_MODULE_ACK_SET_BAUD, ch.parseIns(Reply(0x89), 285));
-            Assert.Same(stored, ch.CH9121T_1_Config);
+            Assert.Same(stored, ch.CH9121T_NetDeviceConfig);
             Assert.Same(port1, ch.CH9121T_Port_1_ReadConfig);
         }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Net.Sockets;
 using System.Text;
 
 namespace ralviVan
@@ -341,7 +340,7 @@ namespace ralviVan
         /// <summary>网络模块指定设置命令固定标识：
         /// CH9121T_CONFIG_HEAD.Length = 16</summary>
         public static readonly byte[] CH9121T_CONFIG_HEAD =
-            System.Text.Encoding.ASCII.GetBytes("CH9121_CFG_FLAG\0");
+            Encoding.ASCII.GetBytes("CH9121_CFG_FLAG\0");
 
         // ========== 指令生成 ==========
 
@@ -603,7 +602,7 @@ namespace ralviVan
             // above 0x7F decode as '?'.
             int len = Array.IndexOf(buf, (byte)0);
             if (len < 0) len = buf.Length;
-            return System.Text.Encoding.ASCII.GetString(buf, 0, len);
+            return Encoding.ASCII.GetString(buf, 0, len);
         }
 
         /// <summary>字符串 → 固定长度字节（超出部分丢弃，剩余补0）</summary>
@@ -613,7 +612,7 @@ namespace ralviVan
             // so the last byte is always zero: a 21-byte field takes 20 characters. A zero-length
             // buf makes Array.Copy throw.
             Array.Clear(buf, 0, buf.Length);
-            var b = System.Text.Encoding.ASCII.GetBytes(s ?? "");
+            var b = Encoding.ASCII.GetBytes(s ?? "");
             Array.Copy(b, 0, buf, 0, Math.Min(b.Length, buf.Length - 1));
         }
 

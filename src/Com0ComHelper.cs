@@ -73,10 +73,10 @@ namespace ralviVan
                         // "COM7", and greedy digits keep COM12 from being cut to COM1.
                         string combined = name + " " + caption;
 
-                        var m = System.Text.RegularExpressions.Regex.Match(
+                        var m = Regex.Match(
                             combined,
                             @"COM\d+",
-                            System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                            RegexOptions.IgnoreCase);
 
                         if (m.Success)
                         {

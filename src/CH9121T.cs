@@ -303,16 +303,16 @@ namespace ralviVan
             public void ToBytes(byte[] buf, int off)
             {
                 HWCfg.ToBytes(buf, off);
-                PortCfg[0].ToBytes(buf, off + 74);
-                PortCfg[1].ToBytes(buf, off + 74 + 65);
+                PortCfg[0].ToBytes(buf, off + _DEVICEHW_CONFIG.LENGTH);
+                PortCfg[1].ToBytes(buf, off + _DEVICEHW_CONFIG.LENGTH + _DEVICEPORT_CONFIG.LENGTH);
             }
 
             public static _NET_DEVICE_CONFIG FromBytes(byte[] buf, int off)
             {
                 var r = new _NET_DEVICE_CONFIG();
                 r.HWCfg = _DEVICEHW_CONFIG.FromBytes(buf, off);
-                r.PortCfg[0] = _DEVICEPORT_CONFIG.FromBytes(buf, off + 74);
-                r.PortCfg[1] = _DEVICEPORT_CONFIG.FromBytes(buf, off + 74 + 65);
+                r.PortCfg[0] = _DEVICEPORT_CONFIG.FromBytes(buf, off + _DEVICEHW_CONFIG.LENGTH);
+                r.PortCfg[1] = _DEVICEPORT_CONFIG.FromBytes(buf, off + _DEVICEHW_CONFIG.LENGTH + _DEVICEPORT_CONFIG.LENGTH);
                 r.isOK = true;
                 return r;
             }
@@ -469,7 +469,7 @@ namespace ralviVan
                                                     byte expectAck = NET_MODULE_ACK_GET)
         {
             // 234 = 30 + 204, exactly enough for the whole config block.
-            if (inData == null || inDataLen < 30 + 204)
+            if (inData == null || inDataLen < CFG_DATA_OFFSET + MODULE_CFG_LEN_NEW)
                 throw new ArgumentException("获取配置应答数据长度不足(至少234字节)");
             // expectAck lets a SET reply (0x81) be parsed too, since it carries the same layout.
             CheckHeader(inData, expectAck);

@@ -74,14 +74,13 @@ namespace ralviVan
             AddButton(grpModule, "复位", 235, 248, 70, (s, e) => SendToSelected(mac => ch9121.getIns(CH9121T.NET_MODULE_CMD_RESET, mac)));
             AddButton(grpModule, "设置波特率", 160, 285, 100, (s, e) => SendToSelected(mac => ch9121.getSetBaudIns(mac, uint.Parse(txtBaud.Text))));
 
-            var h = new FieldSet<CH9121T._DEVICEHW_CONFIG>(AddGroup("设备配置", 340, 10, 650, 185));
-            h.Text("名称", c => CH9121T.ByteToString(c.szModulename), (c, s) => CH9121T.StringToByte(s, c.szModulename), 20);
-            h.Text("IP", c => CH9121T.ByteToIP(c.bDevIP), (c, s) => c.bDevIP = CH9121T.IPToByte(s));
-            h.Text("子网掩码", c => CH9121T.ByteToIP(c.bDevIPMask), (c, s) => c.bDevIPMask = CH9121T.IPToByte(s));
-            h.Text("网关", c => CH9121T.ByteToIP(c.bDevGWIP), (c, s) => c.bDevGWIP = CH9121T.IPToByte(s));
-            h.Text("DHCP", c => c.bDhcpEnable.ToString(), (c, s) => c.bDhcpEnable = byte.Parse(s));
-            h.Text("串口配置使能", c => c.bComcfgEn.ToString(), (c, s) => c.bComcfgEn = byte.Parse(s));
-            deviceFields = h;
+            deviceFields = new FieldSet<CH9121T._DEVICEHW_CONFIG>(AddGroup("设备配置", 340, 10, 650, 185));
+            deviceFields.Text("名称", c => CH9121T.ByteToString(c.szModulename), (c, s) => CH9121T.StringToByte(s, c.szModulename), 20);
+            deviceFields.Text("IP", c => CH9121T.ByteToIP(c.bDevIP), (c, s) => c.bDevIP = CH9121T.IPToByte(s));
+            deviceFields.Text("子网掩码", c => CH9121T.ByteToIP(c.bDevIPMask), (c, s) => c.bDevIPMask = CH9121T.IPToByte(s));
+            deviceFields.Text("网关", c => CH9121T.ByteToIP(c.bDevGWIP), (c, s) => c.bDevGWIP = CH9121T.IPToByte(s));
+            deviceFields.Text("DHCP", c => c.bDhcpEnable.ToString(), (c, s) => c.bDhcpEnable = byte.Parse(s));
+            deviceFields.Text("串口配置使能", c => c.bComcfgEn.ToString(), (c, s) => c.bComcfgEn = byte.Parse(s));
             port1Fields = BuildPortFields(AddGroup("端口1", 340, 200, 320, 455));
             port2Fields = BuildPortFields(AddGroup("端口2", 670, 200, 320, 455));
             Controls.Add(lblStatus);
